@@ -6,7 +6,7 @@ using Jotunn.Managers;
 using UnityEngine;
 
 public class Piece : MonoBehaviour {
-    public enum PieceCategory { Misc, Crafting, Building, Furniture }
+    public enum PieceCategory { Misc, Crafting, Furniture }
 
     // Only placed pieces wake, so this holds placed pieces, not prefabs.
     private static readonly List<Piece> s_allPieces = new();
