@@ -1,4 +1,4 @@
-using HarmonyAccess = HarmonyLib.AccessTools;
+using HarmonyLib;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -17,9 +17,9 @@ internal static class LightScaler {
     /// The game's own live list, read by reflection; it holds placed pieces, not prefabs, and
     /// changes as pieces load and unload.
     /// </summary>
-    private static readonly List<Piece> AllPieces = (List<Piece>)HarmonyAccess.Field(typeof(Piece), "s_allPieces").GetValue(null);
-    private static readonly HarmonyAccess.FieldRef<LightFlicker, float> FlickerBaseIntensity = HarmonyAccess.FieldRefAccess<LightFlicker, float>("m_baseIntensity");
-    private static readonly HarmonyAccess.FieldRef<LightLod, float> LodBaseRange = HarmonyAccess.FieldRefAccess<LightLod, float>("m_baseRange");
+    private static readonly List<Piece> AllPieces = (List<Piece>)AccessTools.Field(typeof(Piece), "s_allPieces").GetValue(null);
+    private static readonly AccessTools.FieldRef<LightFlicker, float> FlickerBaseIntensity = AccessTools.FieldRefAccess<LightFlicker, float>("m_baseIntensity");
+    private static readonly AccessTools.FieldRef<LightLod, float> LodBaseRange = AccessTools.FieldRefAccess<LightLod, float>("m_baseRange");
 
     private static int prefabLightCount;
 
