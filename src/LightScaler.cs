@@ -151,7 +151,6 @@ internal static class LightScaler {
             // above the new target is lowered at once.
             if (off || !lod.m_lightLod || light.range > source.range) {
                 light.range = source.range;
-                return;
             }
         } else {
             light.range = source.range;
